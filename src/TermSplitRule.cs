@@ -1,0 +1,8 @@
+namespace Cyriren.SearchEngine;
+
+public enum TermSplitRule
+{
+    None,
+    BySpaces,
+    ByPunctuation
+}
