@@ -115,14 +115,15 @@ internal class AsyncLazy<T> : IDisposable, IAsyncDisposable
 
     public async ValueTask DisposeAsync()
     {
-        await _semaphore!.WaitAsync();
+        // A lazy made from a value has no semaphore to take.
+        await (_semaphore?.WaitAsync() ?? Task.CompletedTask);
         try
         {
             DisposeAndResetValue();
         }
         finally
         {
-            _semaphore!.Release();
+            _semaphore?.Release();
         }
     }
 }
