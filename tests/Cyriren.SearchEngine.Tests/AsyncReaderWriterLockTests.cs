@@ -1,0 +1,39 @@
+using Cyriren.SearchEngine.Internals;
+
+namespace Cyriren.SearchEngine.Tests;
+
+public class AsyncReaderWriterLockTests
+{
+    [Fact]
+    public async Task WriterWaitsForReadersAndKeepsNewReadersOut()
+    {
+        var rwLock = new AsyncReaderWriterLock();
+        await rwLock.EnterReadLock();
+        await rwLock.EnterReadLock();
+
+        var writer = rwLock.EnterWriteLock();
+        var lateReader = rwLock.EnterReadLock();
+        Assert.False(writer.IsCompleted);
+
+        rwLock.ReleaseReadLock();
+        Assert.False(writer.IsCompleted);
+        rwLock.ReleaseReadLock();
+        await writer;
+        Assert.False(lateReader.IsCompleted);
+
+        rwLock.ReleaseWriteLock();
+        await lateReader;
+        rwLock.ReleaseReadLock();
+    }
+
+    [Fact]
+    public async Task OneReleaseTooManyThrows()
+    {
+        var rwLock = new AsyncReaderWriterLock();
+        await rwLock.EnterReadLock();
+        rwLock.ReleaseReadLock();
+
+        Assert.Throws<InvalidOperationException>(rwLock.ReleaseReadLock);
+        await rwLock.EnterWriteLock();
+    }
+}
