@@ -49,7 +49,16 @@ internal class AsyncReaderWriterLock
             if (cancellation == default)
                 await _readsTask;
             else
-                await Task.Run(async () => await _readsTask, cancellation);
+                try
+                {
+                    await Task.Run(async () => await _readsTask, cancellation);
+                }
+                catch (OperationCanceledException)
+                {
+                    // A cancelled writer gets no lock, so it gives the semaphore back.
+                    _writeSemaphore.Release();
+                    throw;
+                }
         }
     }
 

@@ -23,6 +23,15 @@ public class AsyncReaderWriterLockTests
 
         rwLock.ReleaseWriteLock();
         await lateReader;
+
+        // A writer cancelled while readers are inside must not keep the lock from the next reader.
+        using var source = new CancellationTokenSource();
+        var cancelledWriter = rwLock.EnterWriteLock(source.Token);
+        source.Cancel();
+        rwLock.ReleaseReadLock();
+        try { await cancelledWriter; rwLock.ReleaseWriteLock(); } catch (OperationCanceledException) { }
+        var nextReader = rwLock.EnterReadLock();
+        Assert.Same(nextReader, await Task.WhenAny(nextReader, Task.Delay(1000)));
         rwLock.ReleaseReadLock();
     }
 
