@@ -53,7 +53,8 @@ internal class AsyncLazy<T> : IDisposable, IAsyncDisposable
     /// </summary>
     public async Task<T?> GetValue(CancellationToken cancellationToken = default)
     {
-        if (_isValueCreated)
+        // A lazy made from a value has no delegate to run again after Dispose.
+        if (_isValueCreated || _getValueDelegate == null)
             return _value;
 
         await _semaphore!.WaitAsync(cancellationToken);
