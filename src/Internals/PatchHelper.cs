@@ -229,7 +229,7 @@ internal static class PatchHelper
     {
         var newTokenIndex = 0;
         var oldTokenIndex = 0;
-        List<TokenPatch>? tokePatches = null;
+        List<TokenPatch>? tokenPatches = null;
 
         while (newTokenIndex < newTokens.Length && oldTokenIndex < oldTokens.Length)
         {
@@ -240,20 +240,20 @@ internal static class PatchHelper
 
             if (comparison < 0)
             {
-                tokePatches ??= [];
+                tokenPatches ??= [];
 
                 // A token without holders is sent with null added holders rather than an empty
                 // array.
-                tokePatches.Add(CreateTokenPatch(newToken, newToken.Holders.Length == 0
+                tokenPatches.Add(CreateTokenPatch(newToken, newToken.Holders.Length == 0
                                                            ? null!
                                                            : newToken.Holders, _emptyGuidArray));
                 newTokenIndex++;
             }
             else if (comparison > 0)
             {
-                tokePatches ??= [];
+                tokenPatches ??= [];
 
-                tokePatches.Add(CreateTokenPatch(oldToken, _emptyGuidArray, oldToken.Holders.Length == 0
+                tokenPatches.Add(CreateTokenPatch(oldToken, _emptyGuidArray, oldToken.Holders.Length == 0
                                                                             ? null!
                                                                             : oldToken.Holders));
                 oldTokenIndex++;
@@ -262,8 +262,8 @@ internal static class PatchHelper
             {
                 if (TokensDiff(newToken, oldToken, out var tokenPatch))
                 {
-                    tokePatches ??= [];
-                    tokePatches.Add(tokenPatch!);
+                    tokenPatches ??= [];
+                    tokenPatches.Add(tokenPatch!);
                 }
 
                 newTokenIndex++;
@@ -275,9 +275,9 @@ internal static class PatchHelper
         {
             var newToken = newTokens[newTokenIndex];
 
-            tokePatches ??= [];
+            tokenPatches ??= [];
 
-            tokePatches.Add(CreateTokenPatch(newToken, newToken.Holders.Length == 0
+            tokenPatches.Add(CreateTokenPatch(newToken, newToken.Holders.Length == 0
                                                        ? null!
                                                        : newToken.Holders, _emptyGuidArray));
             newTokenIndex++;
@@ -287,18 +287,18 @@ internal static class PatchHelper
         {
             var oldToken = oldTokens[oldTokenIndex];
 
-            tokePatches ??= [];
+            tokenPatches ??= [];
 
-            tokePatches.Add(CreateTokenPatch(oldToken, _emptyGuidArray, oldToken.Holders.Length == 0
+            tokenPatches.Add(CreateTokenPatch(oldToken, _emptyGuidArray, oldToken.Holders.Length == 0
                                                                         ? null!
                                                                         : oldToken.Holders));
             oldTokenIndex++;
         }
 
         // When nothing differs, the shared empty array is returned together with false.
-        diff = tokePatches?.ToArray() ?? _emptyTokenPatchArray;
+        diff = tokenPatches?.ToArray() ?? _emptyTokenPatchArray;
 
-        return tokePatches != null;
+        return tokenPatches != null;
     }
 
     private static bool TokensDiff(TokenEntity x, TokenEntity y, out TokenPatch? diff)
