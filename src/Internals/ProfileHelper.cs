@@ -13,15 +13,13 @@ internal static class ProfileHelper
 
         Array.Sort(holders);
 
-        var masks = holders;
-
-        var result = masks[0].ToByteArray();
-        for (int i = 1; i < masks.Length; i++)
+        var result = holders[0].ToByteArray();
+        for (int i = 1; i < holders.Length; i++)
         {
             // Each following holder is rotated by its position, mixed in, and then a hash of the
             // running result is folded back. This makes the order of the sorted holders matter.
             var shift = i % 16;
-            var buffer = masks[i].ToByteArray();
+            var buffer = holders[i].ToByteArray();
             for (int j = 0; j < buffer.Length; j++)
             {
                 var k = j + shift;
@@ -49,14 +47,14 @@ internal static class ProfileHelper
     /// </summary>
     private static byte[] GetHash(byte[] bytes)
     {
-        const ulong v2 = 307445734568258799;
-        ulong v1 = 307445734568258791;
+        const ulong multiplier = 307445734568258799;
+        ulong hash = 307445734568258791;
         for (int i = 0; i < bytes.Length; i++)
         {
-            v1 += bytes[i];
-            v1 *= v2;
+            hash += bytes[i];
+            hash *= multiplier;
         }
 
-        return BitConverter.GetBytes(v1);
+        return BitConverter.GetBytes(hash);
     }
 }
