@@ -305,10 +305,10 @@ internal static class PatchHelper
     {
         // A patch is created when either the holders or any value differ. With unchanged holders
         // both holder arrays are empty.
-        var holdersDiff = HoldersDiff(x.Holders, y.Holders, out var added, out var removed)
-                       || !TokensAllValuesEquals(x, y);
+        var isChanged = HoldersDiff(x.Holders, y.Holders, out var added, out var removed)
+                     || !TokensAllValuesEquals(x, y);
 
-        if (!holdersDiff)
+        if (!isChanged)
         {
             diff = TokenPatch.Empty;
             return false;
