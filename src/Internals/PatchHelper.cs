@@ -245,8 +245,8 @@ internal static class PatchHelper
                 // A token without holders is sent with null added holders rather than an empty
                 // array.
                 tokenPatches.Add(CreateTokenPatch(newToken, newToken.Holders.Length == 0
-                                                           ? null!
-                                                           : newToken.Holders, _emptyGuidArray));
+                                                            ? null!
+                                                            : newToken.Holders, _emptyGuidArray));
                 newTokenIndex++;
             }
             else if (comparison > 0)
@@ -254,8 +254,8 @@ internal static class PatchHelper
                 tokenPatches ??= [];
 
                 tokenPatches.Add(CreateTokenPatch(oldToken, _emptyGuidArray, oldToken.Holders.Length == 0
-                                                                            ? null!
-                                                                            : oldToken.Holders));
+                                                                             ? null!
+                                                                             : oldToken.Holders));
                 oldTokenIndex++;
             }
             else
@@ -278,8 +278,8 @@ internal static class PatchHelper
             tokenPatches ??= [];
 
             tokenPatches.Add(CreateTokenPatch(newToken, newToken.Holders.Length == 0
-                                                       ? null!
-                                                       : newToken.Holders, _emptyGuidArray));
+                                                        ? null!
+                                                        : newToken.Holders, _emptyGuidArray));
             newTokenIndex++;
         }
 
@@ -290,8 +290,8 @@ internal static class PatchHelper
             tokenPatches ??= [];
 
             tokenPatches.Add(CreateTokenPatch(oldToken, _emptyGuidArray, oldToken.Holders.Length == 0
-                                                                        ? null!
-                                                                        : oldToken.Holders));
+                                                                         ? null!
+                                                                         : oldToken.Holders));
             oldTokenIndex++;
         }
 
